@@ -1,0 +1,98 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Security.Cryptography;
+
+namespace Allarel
+{
+    internal static class Routing
+    {
+        public static readonly string Executable = Path.Combine(Engine.Folder, "sing-box.exe");
+        private static CoreProcess child;
+        private static int owner, port;
+        private static string secret, configPath;
+        public static string Mode { get; private set; }
+        public static string Token { get; private set; }
+        public static bool Running(int user)
+        {
+            return child != null && owner == user && child.Alive;
+        }
+        /// <summary>
+        /// Compares each file's uppercase hex SHA-256 with a fixed value; a missing file or a
+        /// mismatch throws before the core is started.
+        /// </summary>
+        public static void Verify()
+        {
+            foreach (string[] item in new[] {
+                new[] {"sing-box.exe","5C19BB3F8C12D4E85B3D47FE63123A7624B314B58DD7A8E32F51004F1C4D2FAF"},
+                new[] {"wintun.dll","E5DA8447DC2C320EDC0FC52FA01885C103DE8C118481F683643CACC3220DAFCE"},
+                new[] {"geosite-cn.srs","FD4344FAB66E04769025970F60A6C60318D26862278FB7E3802A6165014E9EB2"},
+                new[] {"geoip-cn.srs","81ADA5CAFD9D831ADC48776F29CDFE55C9713D9287CAEEF9DE925EF30F66CCE4"}})
+            {
+                string file = Path.Combine(Engine.Folder, item[0]);
+                using (FileStream stream = File.OpenRead(file))
+                using (SHA256 hash = SHA256.Create())
+                    if (BitConverter.ToString(hash.ComputeHash(stream)).Replace("-", "") != item[1])
+                        throw new IOException("分流组件完整性校验失败，请重新安装");
+            }
+        }
+        public static async System.Threading.Tasks.Task Connect(Dictionary<string, object> profile, string mode)
+        {
+            // Stops any previous core first, so only one instance and one config exist at a time.
+            await Stop(); Verify();
+            int account = Json.Int(profile, "account_id");
+            if (account < 1) throw new IOException("账号无效");
+            owner = account;
+            // Any mode other than "global" falls back to smart routing.
+            Mode = mode == "global" ? "global" : "smart";
+            Token = Json.Text(profile, "token");
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            // Port 0 makes the OS pick a free loopback port; the probe releases it so the core can
+            // bind it, though another process could take it in between.
+            probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            byte[] bytes = new byte[32];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
+            secret = Convert.ToBase64String(bytes);
+            string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Allarel", "routing");
+            PrivateFiles.SecureDirectory(folder); configPath = Path.Combine(folder, "active.json");
+            PrivateFiles.Write(configPath, System.Text.Encoding.UTF8.GetBytes(
+                RoutingConfig.Build(profile, Mode == "smart", Engine.Folder, port, secret)));
+            // Validates the config with the core's check command before starting the long-running
+            // process.
+            await Engine.Run(Executable, "check -c \"" + configPath + "\"");
+            child = new CoreProcess();
+            child.Start(Executable, "run --disable-color -c \"" + configPath + "\"");
+            bool ready = false;
+            // Polls for up to 30 × 200 ms, about 6 seconds plus request time, and stops early if
+            // the core process exits.
+            for (int index = 0; index < 30 && child.Alive; index++)
+            {
+                // Any failure means the core is not answering yet; the first authorized stats
+                // reply marks it ready.
+                try { await Stats(); ready = true; break; } catch { }
+                await System.Threading.Tasks.Task.Delay(200);
+            }
+            if (!ready) { await Stop(); throw new IOException("分流组件启动未完成，请检查是否有其他 VPN 正在连接"); }
+        }
+        public static async System.Threading.Tasks.Task<Dictionary<string, object>> Stats()
+        {
+            // UseProxy is off so the loopback stats request never passes through a system proxy.
+            using (var handler = new System.Net.Http.HttpClientHandler { UseProxy = false })
+            using (var client = new System.Net.Http.HttpClient(handler) { Timeout = TimeSpan.FromSeconds(2) })
+            {
+                client.DefaultRequestHeaders.Authorization =
+                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret);
+                string text = await client.GetStringAsync("http://127.0.0.1:" + port + "/connections");
+                return Json.Read(text);
+            }
+        }
+        public static async System.Threading.Tasks.Task Stop()
+        {
+            // Clearing owner and Token makes Running false for every account after stopping.
+            if (child != null) { await child.Stop(); child = null; }
+            // The config holds the API secret, so it is removed whenever routing stops.
+            if (configPath != null && File.Exists(configPath)) File.Delete(configPath);
+            configPath = null; owner = 0; Token = null;
+        }
+    }
+}
