@@ -60,7 +60,7 @@ namespace Allarel
                     var hash = BitConverter.ToString(sha.ComputeHash(stream)).Replace("-", "");
                     // Each bundled executable must match its own fixed SHA-256 digest; the hex
                     // string is uppercase without dashes to match the BitConverter form above.
-                    var expected = file == Tool ? "E1F8CB5C9E30A878FA7EB0B2251BB4EB4946E669063E6FD5E4383CA4BD0DCAF2" : "04C71FB1A555A6ACE40D3AE9113C90C4829D7CA1D6C903FD20A8D41A0E2BEF94";
+                    var expected = file == Tool ? VendorHashes.Tool : VendorHashes.Service;
                     if (hash != expected) throw new IOException("连接组件完整性校验失败，请重新安装");
                 }
                 // The Authenticode signer subject is checked after the hash, so both the exact

@@ -42,7 +42,7 @@ namespace Allarel {
    LabelAt("连接节点",28,444,10,FontStyle.Regular,Muted);
    nodes=new ComboBox{Location=new Point(28,473),Size=new Size(292,32),DropDownStyle=ComboBoxStyle.DropDownList,BackColor=Color.White};Controls.Add(nodes);
    refresh=MakeButton("刷新",new Rectangle(330,470,82,33),false);Controls.Add(refresh);refresh.Click+=async(s,e)=>await RefreshNodes();
-   LabelAt("连接模式",28,521,10,FontStyle.Regular,Muted);
+   LabelAt("连接模式",28,521,10,FontStyle.Regular,Muted).Width=92;
    modes=new ComboBox{Location=new Point(120,518),Size=new Size(292,32),DropDownStyle=ComboBoxStyle.DropDownList,BackColor=Color.White};modes.Items.AddRange(new object[]{"智能分流（推荐）","全局连接"});Controls.Add(modes);
    // modeLoading stops ChangeMode from saving or reconnecting while the saved mode is applied at
    // startup.

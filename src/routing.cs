@@ -24,10 +24,10 @@ namespace Allarel
         public static void Verify()
         {
             foreach (string[] item in new[] {
-                new[] {"sing-box.exe","5C19BB3F8C12D4E85B3D47FE63123A7624B314B58DD7A8E32F51004F1C4D2FAF"},
-                new[] {"wintun.dll","E5DA8447DC2C320EDC0FC52FA01885C103DE8C118481F683643CACC3220DAFCE"},
-                new[] {"geosite-cn.srs","FD4344FAB66E04769025970F60A6C60318D26862278FB7E3802A6165014E9EB2"},
-                new[] {"geoip-cn.srs","81ADA5CAFD9D831ADC48776F29CDFE55C9713D9287CAEEF9DE925EF30F66CCE4"}})
+                new[] {"sing-box.exe",VendorHashes.Routing},
+                new[] {"wintun.dll",VendorHashes.Wintun},
+                new[] {"geosite-cn.srs",VendorHashes.Domains},
+                new[] {"geoip-cn.srs",VendorHashes.IPs}})
             {
                 string file = Path.Combine(Engine.Folder, item[0]);
                 using (FileStream stream = File.OpenRead(file))

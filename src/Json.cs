@@ -1,0 +1,39 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Web.Script.Serialization;
+
+namespace Allarel
+{
+    internal static class Json
+    {
+        public static readonly JavaScriptSerializer Codec = new JavaScriptSerializer();
+        public static Dictionary<string, object> Read(string text) { return Codec.Deserialize<Dictionary<string, object>>(text); }
+        /// <summary>
+        /// Every lookup takes a null map, and an absent key or a null value gives the fallback.
+        /// </summary>
+        public static string Text(Dictionary<string, object> map, string key, string fallback = null)
+        {
+            object value;
+            return map != null && map.TryGetValue(key, out value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : fallback;
+        }
+        public static int Int(Dictionary<string, object> map, string key)
+        {
+            object value;
+            return map != null && map.TryGetValue(key, out value) && value != null ? Convert.ToInt32(value, CultureInfo.InvariantCulture) : 0;
+        }
+        public static Dictionary<string, object> Map(Dictionary<string, object> map, string key)
+        {
+            object value;
+            return map != null && map.TryGetValue(key, out value) ? value as Dictionary<string, object> : null;
+        }
+        public static List<Dictionary<string, object>> List(Dictionary<string, object> map, string key)
+        {
+            object value;
+            return map != null && map.TryGetValue(key, out value) && value is IEnumerable items
+                ? items.OfType<Dictionary<string, object>>().ToList() : new List<Dictionary<string, object>>();
+        }
+    }
+}
