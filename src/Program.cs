@@ -1,301 +1,243 @@
+using Microsoft.Win32;
 using System;
-using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
-using System.Net.Http;
-using System.Collections.Generic;
 using System.Linq;
-using System.Diagnostics;
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Security.Principal;
+using System.Windows.Forms;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
+using System.Collections.Generic;
+using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceProcess;
+using System.Web.Script.Serialization;
 
 namespace Allarel {
- sealed class MainForm:Form
- {
-  public static readonly Color Background=Color.FromArgb(245,249,246),Ink=Color.FromArgb(18,47,45),Teal=Color.FromArgb(0,132,112),Muted=Color.FromArgb(123,145,137);
-  readonly Api api=new Api();readonly Store store;readonly bool preview;bool busy,polling,closing;
-  /// <summary>
-  /// Index 1 is "global", and any other index, including -1, counts as "smart".
-  /// </summary>
-  string SelectedMode{get{return modes.SelectedIndex==1?"global":"smart";}}
-  Button account,power,refresh;ComboBox nodes,modes;
-  Label status,description,total,speed,handshake,modeHint;
-  Timer timer;NotifyIcon tray;int ticks;long lastRx,lastTx;DateTime lastPoll;
-  int User=>Json.Int(Json.Map(store.Account,"user"),"id");string AccountToken=>Json.Text(store.Account,"token","");
-  List<NodeItem> nodeItems=new List<NodeItem>();bool modeLoading;
-  bool nodeFetching;DateTime lastNodesRefresh=DateTime.MinValue;
-  public MainForm(bool preview=false){
-   this.preview=preview;
-   store=new Store(preview?Path.Combine(Path.GetTempPath(),"AllarelPreview"):null);
-   Text="速达"+(preview?" · 界面预览":"");ClientSize=new Size(440,690);MinimumSize=new Size(456,729);MaximumSize=new Size(456,729);Font=new Font("Microsoft YaHei UI",10);BackColor=Background;StartPosition=FormStartPosition.CenterScreen;AutoScaleMode=AutoScaleMode.Dpi;
-   string ic=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"allarel.ico");if(File.Exists(ic))Icon=new Icon(ic);
-   // These sizes replace the ones set above, because the later assignments win.
-   ClientSize=new Size(440,770);MinimumSize=new Size(456,809);MaximumSize=new Size(456,809);
-   LabelAt("速达",28,24,26,FontStyle.Bold,Ink);LabelAt("WINDOWS  /  0.2.1",285,42,9,FontStyle.Regular,Muted);
-   LabelAt("更少设置，更多自在。",30,77,10,FontStyle.Regular,Muted);
-   account=MakeButton("注册 / 登录",new Rectangle(28,113,384,42),false);Controls.Add(account);account.Click+=async(s,e)=>await Account();
-   status=LabelAt("尚未连接",28,180,20,FontStyle.Bold,Ink);status.Width=384;status.TextAlign=ContentAlignment.MiddleCenter;
-   description=LabelAt("登录账号，选择节点即可连接",28,220,10,FontStyle.Regular,Muted);description.Width=384;description.TextAlign=ContentAlignment.MiddleCenter;
-   power=new RoundButton{Text="连接",Bounds=new Rectangle(146,264,148,148),FlatStyle=FlatStyle.Flat,Cursor=Cursors.Hand,Font=new Font(Font.FontFamily,23,FontStyle.Bold)};Controls.Add(power);power.Click+=async(s,e)=>await Toggle();
-   LabelAt("连接节点",28,444,10,FontStyle.Regular,Muted);
-   nodes=new ComboBox{Location=new Point(28,473),Size=new Size(292,32),DropDownStyle=ComboBoxStyle.DropDownList,BackColor=Color.White};Controls.Add(nodes);
-   refresh=MakeButton("刷新",new Rectangle(330,470,82,33),false);Controls.Add(refresh);refresh.Click+=async(s,e)=>await RefreshNodes();
-   LabelAt("连接模式",28,521,10,FontStyle.Regular,Muted).Width=92;
-   modes=new ComboBox{Location=new Point(120,518),Size=new Size(292,32),DropDownStyle=ComboBoxStyle.DropDownList,BackColor=Color.White};modes.Items.AddRange(new object[]{"智能分流（推荐）","全局连接"});Controls.Add(modes);
-   // modeLoading stops ChangeMode from saving or reconnecting while the saved mode is applied at
-   // startup.
-   modeLoading=true;modes.SelectedIndex=Json.Text(store.Data,"routing_mode","")=="global"?1:0;modeLoading=false;
-   modeHint=LabelAt("",28,557,9,FontStyle.Regular,Muted);modeHint.Width=390;UpdateModeHint();
-   modes.SelectedIndexChanged+=async(s,e)=>await ChangeMode();
-   speed=LabelAt("↓ 0 KB/s                 ↑ 0 KB/s",28,610,16,FontStyle.Regular,Ink);
-   total=LabelAt("本次处理流量  ↓ 0 B    ↑ 0 B",28,651,10,FontStyle.Regular,Muted);handshake=LabelAt("等待连接",28,681,10,FontStyle.Regular,Muted);
-   var privacy=MakeButton("隐私说明",new Rectangle(28,716,110,29),false);Controls.Add(privacy);privacy.Click+=(s,e)=>Process.Start("https://vpn.example/privacy");
-   LabelAt("切换模式将自动重连",252,723,9,FontStyle.Regular,Muted);
-   tray=new NotifyIcon{Icon=Icon,Text="速达",Visible=!preview};tray.DoubleClick+=(s,e)=>{Show();WindowState=FormWindowState.Normal;Activate();};
-   var menu=new ContextMenuStrip();menu.Items.Add("显示速达",null,(s,e)=>{Show();Activate();});menu.Items.Add("断开并退出",null,async(s,e)=>await CloseFromTray());tray.ContextMenuStrip=menu;
-   timer=new Timer{Interval=3000};timer.Tick+=async(s,e)=>await Poll();
-   Shown+=async(s,e)=>{
-    UpdateAccount();
-    if(!preview){try{Engine.Verify();if(store.Account!=null) await RefreshNodes(false);timer.Start();}
-    catch(Exception ex){MessageBox.Show(this,Friendly(ex),"速达");}}
-   };FormClosing+=OnClosing;
-  }
-  public static Button MakeButton(string text,Rectangle bounds,bool primary){return new Button{Text=text,Bounds=bounds,FlatStyle=FlatStyle.Flat,BackColor=primary?Teal:Color.White,ForeColor=primary?Color.White:Teal,Cursor=Cursors.Hand,FlatAppearance={BorderSize=0}};}
-  Label LabelAt(string text,int x,int y,float size,FontStyle style,Color color){var l=new Label{Text=text,Location=new Point(x,y),Size=new Size(390,size>=20?46:30),Font=new Font(Font.FontFamily,size,style),ForeColor=color};Controls.Add(l);return l;}
-  /// <summary>
-  /// Timeouts and HTTP failures get fixed messages. Other messages are shown with "WireGuard"
-  /// replaced.
-  /// </summary>
-  public static string Friendly(Exception ex){
-   if(ex is TaskCanceledException) return "请求超时，请检查网络后重试。";
-   if(ex is HttpRequestException) return "暂时无法连接后台，请检查网络。";
-   return ex.Message.Replace("WireGuard","连接组件");
-  }
-  void UpdateAccount(){account.Text=store.Account==null?"注册 / 登录":"账号："+Json.Text(Json.Map(store.Account,"user"),"username","")+"  ·  退出登录";}
-  void SetBusy(bool value){busy=value;power.Enabled=account.Enabled=refresh.Enabled=nodes.Enabled=modes.Enabled=!value;}
-  void UpdateModeHint(){modeHint.Text=SelectedMode=="smart"?"微信、抖音及国内站点直连；海外服务走节点。":"外网流量统一走节点，局域网保持直连。";}
-  async Task ChangeMode(){
-   if(modeLoading||busy) return;UpdateModeHint();if(preview) return;
-   store.Data["routing_mode"]=SelectedMode;store.Save();
-   if(User<=0 || !Engine.Running(User)) return;
-   SetBusy(true);bool reconnect=false;
-   try{await Engine.Disconnect(User);reconnect=true;}
-   catch(Exception ex){MessageBox.Show(this,Friendly(ex),"模式切换未完成");}
-   finally{SetBusy(false);}
-   // The reconnect runs only after the disconnect succeeded, and only after SetBusy(false),
-   // because Toggle returns early while busy.
-   if(reconnect) await Toggle();
-  }
-  async Task Account()
-  {
-   if(busy||preview) return;
-   if(store.Account!=null)
-   {
-    if(MessageBox.Show(this,"退出账号并断开当前连接？","速达",MessageBoxButtons.YesNo)!=DialogResult.Yes)return;
-    SetBusy(true);
-    try
-    {
-     await Engine.Disconnect(User);
-     // A failed server logout is ignored so the local sign-out still completes.
-     try{await api.Request("client/logout",AccountToken,new Dictionary<string,object>());}catch{}
-     store.Data.Remove("account");store.Save();
-     nodeItems.Clear();nodes.Items.Clear();
-     UpdateAccount();status.Text="已退出登录";power.Text="连接";
+internal static class Program {
+    [STAThread]
+    private static int Main(string[] args) {
+        Application.EnableVisualStyles();
+        Application.SetCompatibleTextRenderingDefault(false);
+        try {
+            if (args.Length == 2 && args[0] == "--preview") {
+                using (MainForm form = new MainForm(true)) form.SavePreview(args[1]);
+                return 0;
+            }
+            if (args.Length == 1 && args[0] == "--selftest") return SelfTest.Run();
+            if (args.Length == 2 && args[0] == "--route-probe") return RouteTests.Probe(args[1]);
+            // The mutex is taken before the uninstall check, so the uninstaller refuses to run
+            // while a tray instance holds the same name. The preview, self-test and route-probe
+            // modes return before this point, so they can run next to a live instance.
+            bool created; Mutex mutex = new Mutex(true, "Local\\AllarelWindows", out created);
+            using (mutex) {
+                if (!created) { MessageBox.Show("速达已在运行，请查看系统托盘。", "速达"); return 0; }
+                if (args.Length == 1 && args[0] == "--uninstall") return Maintenance.Uninstall();
+                Application.Run(new MainForm(false));
+            }
+            return 0;
+        } catch (Exception failure) {
+            // When a command-line mode was used, the error goes to stderr with exit code 1 for
+            // scripted callers. Only uninstall also shows a dialog.
+            if (args.Length > 0) {
+                Console.Error.WriteLine(failure.GetType().Name + ": " + MainForm.Friendly(failure));
+                if (args[0] == "--uninstall") MessageBox.Show(MainForm.Friendly(failure), "速达操作未完成");
+                return 1;
+            }
+            MessageBox.Show(MainForm.Friendly(failure), "速达启动未完成");
+            return 1;
+        }
     }
-    catch(Exception ex){MessageBox.Show(this,Friendly(ex),"速达");}
-    finally{SetBusy(false);}
-    return;
-   }
-   using(AuthForm form=new AuthForm(api))
-   {
-    if(form.ShowDialog(this)==DialogResult.OK)
-    {
-     store.Data["account"]=form.Result;store.Save();UpdateAccount();
-     await RefreshNodes();
+}
+
+internal static class SelfTest {
+    private static void Require(bool value, string text) { if (!value) throw new Exception(text); }
+    public static int Run() {
+        string folder = Path.Combine(Path.GetTempPath(), "AllarelTests-" + Guid.NewGuid().ToString("N"));
+        try {
+            Engine.Verify();
+            Dictionary<string, object> pending = Engine.NewKeys().GetAwaiter().GetResult();
+            // The private key and the locally derived public key must differ, or key generation
+            // returned a degenerate pair.
+            Require(Json.Text(pending, "private_key", "") != Json.Text(pending, "public_key_local", ""), "key derivation failed");
+
+            Store store = new Store(folder);
+            store.Data["account"] = new Dictionary<string, object> { { "token", "test-secret-session" }, { "user", new Dictionary<string, object> { { "id", 7 } } } };
+            store.Data["pending"] = pending;
+            store.Save();
+            // The raw account file must never contain the session token in readable UTF-8.
+            Require(!Encoding.UTF8.GetString(File.ReadAllBytes(store.FileName)).Contains("test-secret-session"), "plaintext session found");
+            Store reopened = new Store(folder);
+            Require(Json.Text(reopened.Account, "token", "") == "test-secret-session", "DPAPI roundtrip failed");
+            Require(Json.Text(Json.Map(reopened.Data, "pending"), "private_key", "") == Json.Text(pending, "private_key", ""), "pending key lost");
+            Dictionary<string, object> profile = new Dictionary<string, object> {
+                { "account_id", 7 }, { "node_id", 1 }, { "private_key", Json.Text(pending, "private_key", "") },
+                { "public_key", "O7/orEwNEdgRTr7hCtWyUiPtKaSO6He0MbNUmZMPNVg=" },
+                { "address", "10.77.0.102/32" }, { "endpoint", "203.0.113.25:51820" },
+                { "dns", "1.1.1.1" }, { "mtu", 1280 }, { "allowed_ips", "0.0.0.0/0, ::/0" }
+            };
+            string config = Engine.Config(profile);
+            Require(config.Contains("MTU = 1280") && config.Contains("AllowedIPs = 0.0.0.0/0, ::/0"), "configuration generation failed");
+            reopened.SaveProfile(profile);
+            // Saving the same profile twice must leave one device and clear the pending key. This
+            // mirrors a retry after an interrupted registration.
+            reopened.SaveProfile(profile);
+            Require(reopened.Profiles.Count == 1, "retry duplicated device");
+            Require(Json.Map(reopened.Data, "pending") == null, "pending key not cleared");
+
+            Routing.Verify();
+            foreach (bool smart in new[] { true, false }) {
+                string path = Path.Combine(folder, smart ? "smart.json" : "global.json");
+                string managed = RoutingConfig.Build(profile, smart, Engine.Folder, 19091, "local-test-secret");
+                PrivateFiles.Write(path, Encoding.UTF8.GetBytes(managed));
+                // This runs sing-box's own config check, so a config the core would reject fails
+                // here even if the string checks pass.
+                Engine.Run(Routing.Executable, "check -c \"" + path + "\"", null).GetAwaiter().GetResult();
+                Dictionary<string, object> sanity = Json.Read(managed), route = Json.Map(sanity, "route");
+                Require(Json.Text(route, "final", "") == "node", "foreign traffic must use node");
+                Require(managed.Contains("\"ip_version\":6") && managed.Contains("\"action\":\"reject\""), "IPv6 fallback could leak");
+                // Smart mode must carry the domestic bypass rules and must not make direct the
+                // final route. Global mode must carry none of the bypass markers.
+                Require(smart ? managed.Contains("WeChat.exe") && managed.Contains("cn-domains") && !managed.Contains("\"final\":\"direct\"") : !managed.Contains("WeChat.exe") && !managed.Contains("cn-domains"), "mode bypass mismatch");
+                Require(Json.Text(Json.Map(sanity, "dns"), "final", "") == "remote", "foreign DNS must use tunnel");
+            }
+            // Preserve intent when the application is closed and restarted.
+            reopened.Data["routing_mode"] = "global"; reopened.Save();
+            // A fresh Store reading the same folder must see the saved mode, which proves it was
+            // written to disk.
+            Require(Json.Text(new Store(folder).Data, "routing_mode", "") == "global", "mode preference lost");
+            Require(reopened.Profiles.Count == 1, "mode changes must not create a second device");
+            ProcessTest(folder);
+            RouteTests.Run(profile, folder);
+            // Hostnames and IPv6 endpoints are safely accepted and cannot be injected.
+            foreach (string peerEndpoint in new[] { "vpn.example.com:51820", "[2001:db8::1]:51820" }) {
+                profile["endpoint"] = peerEndpoint;
+                string endpointPath = Path.Combine(folder, "smart.json");
+                PrivateFiles.Write(endpointPath, Encoding.UTF8.GetBytes(RoutingConfig.Build(profile, true, Engine.Folder, 19091, "test")));
+                Engine.Run(Routing.Executable, "check -c \"" + endpointPath + "\"", null).GetAwaiter().GetResult();
+            }
+            profile["endpoint"] = "203.0.113.25:51820\nPostUp = bad";
+            bool injectionBlocked = false;
+            // Only an IOException counts as rejection. Any other exception type escapes and fails
+            // the self-test instead of passing it.
+            try { RoutingConfig.Build(profile, true, Engine.Folder, 19091, "secret"); } catch (IOException) { injectionBlocked = true; }
+            Require(injectionBlocked, "configuration injection accepted");
+            Console.WriteLine("PASS: pinned engines/rules, keys, DPAPI, retry identity, mode persistence, both actual engine config checks, IPv6/DNS safeguards, real domain + process routing via loopback markers, authenticated API, graceful shutdown. No VPN service, TUN adapter or OS route was created.");
+            return 0;
+        } finally {
+            // Only these known names are deleted. Directory.Delete is not recursive, so any other
+            // leftover file makes cleanup throw.
+            foreach (string name in new[] { "account.bin", "smart.json", "global.json", "process.json", "rules-test.json", "WeChat.exe" }) {
+                string item = Path.Combine(folder, name); if (File.Exists(item)) File.Delete(item);
+            }
+            if (Directory.Exists(folder)) Directory.Delete(folder);
+        }
     }
-   }
-  }
-  async Task RefreshNodes(bool silent=false)
-  {
-   if(busy||preview||nodeFetching)return;
-   if(store.Account==null){if(!silent)await Account();return;}
-   nodeFetching=true;
-   // The timestamp is set before the await so that Poll doesn't start another refresh while this
-   // one is in flight.
-   lastNodesRefresh=DateTime.UtcNow;
-   if(!silent)SetBusy(true);
-   string token=AccountToken;
-   try
-   {
-    Dictionary<string,object> response=await api.Request("client/nodes",token,null);
-    // The token may have changed while the request was awaited (logout or a new login), so a stale
-    // list is dropped. A silent refresh also yields if a user action made the form busy in the
-    // meantime.
-    if(AccountToken!=token || (busy && silent))return;
-    int id=nodes.SelectedItem is NodeItem?Json.Int(((NodeItem)nodes.SelectedItem).Data,"id"):0;
-    List<NodeItem> items=Json.List(response,"nodes").Select(d=>new NodeItem{Data=d}).ToList();
-    lastNodesRefresh=DateTime.UtcNow;
-    // While the dropdown is open, the items are left alone so the list doesn't change under the
-    // user. The timestamp above is already updated, so the next silent retry comes about 10
-    // seconds later.
-    if(nodes.DroppedDown) return;
-    nodeItems=items;
-    nodes.Items.Clear();foreach(NodeItem node in nodeItems)nodes.Items.Add(node);
-    // This keeps the previously selected node by id when it is still listed, and otherwise falls
-    // back to the first entry.
-    if(nodes.Items.Count>0){nodes.SelectedIndex=0;for(int i=0;i<nodeItems.Count;i++)if(Json.Int(nodeItems[i].Data,"id")==id)nodes.SelectedIndex=i;}
-    if(!silent && !Engine.Running(User)) description.Text=nodes.Items.Count>0?"选好节点后，点击连接":"暂无节点，请联系管理员";
-   }
-   catch(ApiException ex)
-   {
-    if(!silent){
-     // A 401 response means the stored account is no longer accepted, so it is removed and the
-     // user must sign in again.
-     if(ex.Status==System.Net.HttpStatusCode.Unauthorized){store.Data.Remove("account");store.Save();UpdateAccount();}
-     MessageBox.Show(this,Friendly(ex),"速达");
+
+    private static void ProcessTest(string folder) {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        // Binding to port 0 picks a free loopback port. The listener is stopped straight away so
+        // that sing-box can bind the same port for its API.
+        probe.Start(); int apiPort = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+        Dictionary<string, object> desired = RoutingConfig.Obj(
+            "log", RoutingConfig.Obj("level", "error"),
+            "outbounds", new[] { RoutingConfig.Obj("type", "direct", "tag", "direct") },
+            "experimental", RoutingConfig.Obj("clash_api", RoutingConfig.Obj("external_controller", "127.0.0.1:" + apiPort, "secret", "test-only-secret")));
+        string desiredPath = Path.Combine(folder, "process.json");
+        PrivateFiles.Write(desiredPath, Encoding.UTF8.GetBytes(Json.Codec.Serialize(desired)));
+        using (CoreProcess process = new CoreProcess()) {
+            process.Start(Routing.Executable, "run --disable-color -c \"" + desiredPath + "\"");
+            using (HttpClient api = new HttpClient(new HttpClientHandler { UseProxy = false }) { Timeout = TimeSpan.FromSeconds(1) }) {
+                bool ready = false;
+                // This retries up to 40 times with 100 ms sleeps plus the 1 s client timeout.
+                // Refused connections and timeouts mean the API is not listening yet and are
+                // retried. Any other failure, or a response other than 401, ends the test.
+                for (int attempt = 0; attempt < 40; attempt++) {
+                    Require(process.Alive, "routing process exited early");
+                    try {
+                        // This first request carries no bearer token on purpose. A 401 both shows
+                        // that the API is up and that it rejects unauthenticated callers.
+                        using (HttpResponseMessage unauthorized = api.GetAsync("http://127.0.0.1:" + apiPort + "/connections").GetAwaiter().GetResult())
+                            Require(unauthorized.StatusCode == System.Net.HttpStatusCode.Unauthorized, "local API must require authentication");
+                        ready = true; break;
+                    } catch (HttpRequestException) {
+                    } catch (TaskCanceledException) { }
+                    Thread.Sleep(100);
+                }
+                Require(ready, "loopback API did not start");
+                // Clash API uses its Bearer secret.
+                api.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", "test-only-secret");
+                string snapshot = api.GetStringAsync("http://127.0.0.1:" + apiPort + "/connections").GetAwaiter().GetResult();
+                Require(snapshot.Contains("downloadTotal") && snapshot.Contains("uploadTotal"), "real traffic API missing");
+            }
+            // Stopping must really end the process, so shutdown is checked and not left to
+            // Dispose.
+            process.Stop().GetAwaiter().GetResult();
+            Require(!process.Alive, "routing process did not stop");
+        }
     }
-   }
-   catch(Exception ex){if(!silent)MessageBox.Show(this,Friendly(ex),"速达");}
-   finally{nodeFetching=false;if(!silent)SetBusy(false);}
-  }
-  async Task Toggle()
-  {
-   if(busy||preview) return;
-   if(store.Account==null){await Account();return;}
-   if(Engine.Running(User))
-   {
-    SetBusy(true);
-    try{await Engine.Disconnect(User);status.Text="已断开";power.Text="连接";description.Text="点击按钮重新连接";speed.Text="↓ 0 KB/s                 ↑ 0 KB/s";}
-    catch(Exception ex){MessageBox.Show(this,Friendly(ex),"速达");}
-    finally{SetBusy(false);}
-    return;
-   }
-   NodeItem node=nodes.SelectedItem as NodeItem;
-   if(node==null){await RefreshNodes(false);return;}
-   if(!Convert.ToBoolean(node.Data["online"])) {MessageBox.Show(this,"该节点暂不可用，请刷新后重试。","速达");return;}
-   SetBusy(true);status.Text="正在连接";description.Text="正在自动准备设备…";
-   try
-   {
-    int id=Json.Int(node.Data,"id");
-    // A stored profile is matched on both account and node, so each pair keeps its own keys.
-    var profile=store.Profiles.FirstOrDefault(p=>Json.Int(p,"account_id")==User && Json.Int(p,"node_id")==id);
-    Dictionary<string,object> keys=profile;
-    if(keys==null)
-    {
-     Dictionary<string,object> pending=Json.Map(store.Data,"pending");
-     // Pending keys are saved before the connect request, so a retry after a failure sends the
-     // same public key instead of generating a new pair. They are only reused for the same account
-     // and node.
-     if(pending==null || Json.Int(pending,"account_id")!=User || Json.Int(pending,"node_id")!=id)
-     {
-      pending=await Engine.NewKeys();pending["account_id"]=User;pending["node_id"]=id;store.Data["pending"]=pending;store.Save();
-     }
-     keys=pending;
+}
+
+/// <summary>Uninstaller plus cleanup of this installation's per-device services.</summary>
+internal static class Maintenance {
+    [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+    private static extern bool MoveFileEx(string oldName, string newName, int flags);
+
+    public static int Uninstall() {
+        if (MessageBox.Show("卸载速达和速达创建的连接服务？\n\n本机加密保存的账号配置会保留，重新安装时可继续使用。", "卸载速达",
+            MessageBoxButtons.YesNo, MessageBoxIcon.Question) != DialogResult.Yes) return 0;
+        string install = Path.GetFullPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), "Allarel"));
+        // Uninstall proceeds only when this executable runs from Program Files\Allarel. A copy
+        // running from elsewhere would otherwise delete files in a folder it did not come from.
+        if (!string.Equals(AppDomain.CurrentDomain.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar), install, StringComparison.OrdinalIgnoreCase))
+            throw new IOException("请从系统应用列表中卸载已安装的速达");
+        // The install folder and every parent up to the root must be plain directories. A single
+        // junction or symlink anywhere in the chain aborts before anything is deleted.
+        for (DirectoryInfo directory = new DirectoryInfo(install); directory != null; directory = directory.Parent)
+            if ((directory.Attributes & FileAttributes.ReparsePoint) != 0) throw new IOException("安装目录无效");
+        Engine.Verify(); // Never run an elevated helper tampered with after installation.
+        foreach (ServiceController controller in ServiceController.GetServices()) {
+            using (controller) {
+                // Only services named WireGuardTunnel$Allarel- followed by a positive decimal device
+                // number are disconnected. Any other WireGuard tunnel on the machine is left
+                // untouched.
+                Match match = Regex.Match(controller.ServiceName, @"^WireGuardTunnel\$Allarel-(\d+)$");
+                if (match.Success && int.TryParse(match.Groups[1].Value, out int device) && device > 0) Engine.Disconnect(device).GetAwaiter().GetResult();
+            }
+        }
+        string shortcut = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory), "速达.lnk");
+        if (File.Exists(shortcut)) File.Delete(shortcut);
+        Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Allarel", false);
+        foreach (string name in new[] { @"engine\wg.exe", @"engine\wireguard.exe", @"engine\sing-box.exe", @"engine\wintun.dll", @"engine\geosite-cn.srs", @"engine\geoip-cn.srs", "allarel.ico", "LICENSE-WireGuard.txt", "LICENSE-Wintun.txt", "LICENSE-sing-box.txt", "GPL-3.0.txt", "第三方组件说明.txt", "sing-box-source-1.14.3.zip", "使用说明.txt" }) {
+            string item = Path.Combine(install, name); if (File.Exists(item)) File.Delete(item);
+        }
+        // The engine folder is removed only when the listed files were its entire contents.
+        // Anything else left in it keeps the folder.
+        if (Directory.Exists(Path.Combine(install, "engine")) && !Directory.EnumerateFileSystemEntries(Path.Combine(install, "engine")).Any()) Directory.Delete(Path.Combine(install, "engine"));
+        // A running uninstaller executable intentionally remains until Windows releases
+        // it after this helper exits; its now-empty folder is removed at the next boot.
+        MoveFileEx(Path.Combine(install, "Allarel.exe"), null, 4);
+        // Flag 4 delays the delete until reboot. Windows removes a directory that way only if it
+        // is empty by then, so any file not listed above keeps the folder in place.
+        MoveFileEx(install, null, 4);
+        MessageBox.Show("速达连接已移除。重启 Windows 后将完成程序文件清理。", "速达卸载");
+        return 0;
     }
-    var created=await api.Request("client/connect",AccountToken,new Dictionary<string,object>{{"node_id",id},{"public_key",Json.Text(keys,"public_key_local","")},{"name","Windows 电脑"}});
-    created["private_key"]=Json.Text(keys,"private_key","");created["public_key_local"]=Json.Text(keys,"public_key_local","");
-    created["account_id"]=User;created["node_id"]=id;store.SaveProfile(created);
-    description.Text="正在同步节点配置…";
-    bool provisioned=false;
-    // The loop polls for provisioning at most 25 times with a 1 second pause, which is roughly 25
-    // seconds plus request time.
-    for(int i=0;i<25;i++)
-    {
-     Dictionary<string,object> detail=await api.Request("device",Json.Text(created,"token",""),null);
-     // A device that is not "active" aborts at once instead of waiting out the loop.
-     if(Json.Text(detail,"state","")!="active") throw new System.IO.IOException("设备已停用，请联系管理员");
-     if(Convert.ToBoolean(detail["provisioned"])) {provisioned=true;break;}
-     await Task.Delay(1000);
-    }
-    if(!provisioned) throw new System.IO.IOException("节点同步稍慢，请稍后再次点击连接");
-    await Engine.Connect(created,SelectedMode);
-    lastRx=lastTx=0;lastPoll=DateTime.MinValue;ticks=0;
-    status.Text="连接已开启";description.Text="等待服务器握手确认";power.Text="断开";
-   }
-   catch(Exception ex){status.Text="连接未完成";description.Text="请检查网络或联系管理员";MessageBox.Show(this,Friendly(ex),"速达");}
-   finally{SetBusy(false);}
-  }
-  /// <summary>
-  /// Example: 1536 gives "1.5 KB" and 1023 gives "1023 B". Values use 1024-based units.
-  /// </summary>
-  static string Bytes(long n){if(n<1024)return n+" B";if(n<1048576)return (n/1024.0).ToString("0.0")+" KB";return (n/1048576.0).ToString("0.0")+" MB";}
-  async Task Poll()
-  {
-   if(busy||polling||User<1||preview)return;
-   // With the 3000 ms timer, the node list is refreshed silently about every 10 seconds, which
-   // works out to every fourth tick.
-   if((DateTime.UtcNow-lastNodesRefresh).TotalSeconds>=10)await RefreshNodes(true);
-   // The flags are checked again because the awaited refresh may have let other handlers run.
-   if(busy||polling||User<1)return;
-   polling=true;bool invalid=false;
-   try
-   {
-    if(!Engine.Running(User))
-    {
-     status.Text="尚未连接";power.Text="连接";speed.Text="↓ 0 KB/s                 ↑ 0 KB/s";
-     return;
-    }
-    if(!Routing.Running(User))
-    {
-     description.Text="旧版连接仍在运行，请先断开后重新连接";
-     power.Text="断开";return;
-    }
-    var stats=await Routing.Stats();
-    long rx,tx;long.TryParse(Json.Text(stats,"downloadTotal",""),out rx);long.TryParse(Json.Text(stats,"uploadTotal",""),out tx);
-    // The first poll after connecting has no previous sample, so speeds show 0. Example: rx rising
-    // by 3,145,728 bytes over 3 seconds gives 1,048,576 B/s, shown as "1.0 MB/s".
-    double seconds=lastPoll==DateTime.MinValue?0:(DateTime.UtcNow-lastPoll).TotalSeconds;
-    // Math.Max keeps the speed from going negative if the totals drop below the previous sample.
-    speed.Text="↓ "+Bytes(seconds>0?(long)(Math.Max(0,rx-lastRx)/seconds):0)+"/s       ↑ "+Bytes(seconds>0?(long)(Math.Max(0,tx-lastTx)/seconds):0)+"/s";
-    total.Text="本次处理流量  ↓ "+Bytes(rx)+"    ↑ "+Bytes(tx);
-    lastRx=rx;lastTx=tx;lastPoll=DateTime.UtcNow;power.Text="断开";
-    // The device check runs on every third successful tick, which is every 9 seconds at a 3 second
-    // interval, as the handshake text says.
-    if(ticks++%3==0)
-    {
-     Dictionary<string,object> detail=await api.Request("device",Routing.Token,null);
-     if(Json.Text(detail,"state","")!="active") {invalid=true;description.Text="设备已停用";}
-     else
-     {
-      long last;long.TryParse(Json.Text(detail,"handshake",""),out last);
-      // The handshake value is in Unix seconds. A value of 0 means no handshake yet, so age
-      // becomes MaxValue and the status stays "连接已开启".
-      long age=last==0?long.MaxValue:Math.Max(0,(long)(DateTime.UtcNow-new DateTime(1970,1,1,0,0,0,DateTimeKind.Utc)).TotalSeconds-last);
-      // The connection counts as confirmed only when the last handshake is under 180 seconds old.
-      status.Text=age<180?"已连接":"连接已开启";
-      description.Text=Routing.Mode=="smart"?"智能分流 · 国内直连 / 海外节点":"全局连接 · 外网流量走节点";
-      handshake.Text=last>0?("节点最近握手："+age+" 秒前"):"等待节点握手（每 9 秒更新）";
-     }
-    }
-   }
-   catch(ApiException ex)
-   {
-    if(ex.Status==System.Net.HttpStatusCode.Unauthorized || ex.Status==System.Net.HttpStatusCode.Forbidden)
-    {invalid=true;description.Text="设备授权失效，请重新登录或联系管理员";}
-   }
-   catch{description.Text="正在等待连接状态更新…";}
-   finally{polling=false;}
-   // The disconnect runs after the polling flag is cleared and outside the try, and its errors are
-   // ignored.
-   if(invalid) {try{await Engine.Disconnect(User);}catch{}}
-  }
-  void OnClosing(object sender,FormClosingEventArgs e){
-   // A close request is refused while an operation is in progress.
-   if(busy && !preview){e.Cancel=true;return;}
-   // Closing the window while connected only hides it to the tray. The closing flag, set by the
-   // tray exit or the preview, lets the form really close.
-   if(!closing && !preview && User>0 && Engine.Running(User)){
-    e.Cancel=true;Hide();tray.ShowBalloonTip(2000,"速达","连接保留在后台。双击托盘图标可打开。",ToolTipIcon.Info);return;
-   }
-   timer.Stop();tray.Dispose();api.Dispose();
-  }
-  public void SavePreview(string path){ShowInTaskbar=false;StartPosition=FormStartPosition.Manual;Location=new Point(-30000,-30000);Show();UpdateAccount();Application.DoEvents();using(Bitmap bitmap=new Bitmap(Width,Height)){DrawToBitmap(bitmap,new Rectangle(0,0,Width,Height));bitmap.Save(path,ImageFormat.Png);}closing=true;Close();}
-  /// <summary>
-  /// The closing flag is set before Close so that OnClosing doesn't hide the form to the tray
-  /// again.
-  /// </summary>
-  async Task CloseFromTray(){if(busy && !preview)return;try{if(User>0 && Engine.Running(User)){closing=true;await Engine.Disconnect(User);}closing=true;Close();}catch(Exception ex){MessageBox.Show(Friendly(ex));}}
- }
+}
+
+/// <summary>
+/// Each value is 64 uppercase hex digits, which is 256 bits.
+/// </summary>
+internal static class VendorHashes {
+    public const string Tool = "E1F8CB5C9E30A878FA7EB0B2251BB4EB4946E669063E6FD5E4383CA4BD0DCAF2";
+    public const string Service = "04C71FB1A555A6ACE40D3AE9113C90C4829D7CA1D6C903FD20A8D41A0E2BEF94";
+    public const string Routing = "5C19BB3F8C12D4E85B3D47FE63123A7624B314B58DD7A8E32F51004F1C4D2FAF";
+    public const string Wintun = "E5DA8447DC2C320EDC0FC52FA01885C103DE8C118481F683643CACC3220DAFCE";
+    public const string Domains = "FD4344FAB66E04769025970F60A6C60318D26862278FB7E3802A6165014E9EB2";
+    public const string IPs = "81ADA5CAFD9D831ADC48776F29CDFE55C9713D9287CAEEF9DE925EF30F66CCE4";
+}
 }
