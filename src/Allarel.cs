@@ -51,7 +51,7 @@ namespace Allarel {
       IPAddress address;
       var first = Json.Text(p, "address", "");
       var pieces = first.Split('/');
-      if (pieces.Length != 2 || pieces[1] != "32" || !IPAddress.TryParse(pieces[0], out address) || address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) throw new IOException("节点地址格式无效");
+      if (pieces.Length != 2 || pieces[1] != "32" || !IPAddress.TryParse(pieces[0], out address) || address.AddressFamily != AddressFamily.InterNetwork) throw new IOException("节点地址格式无效");
       var endpointMatch = Regex.Match(Json.Text(p, "endpoint", ""), @"^(?:\[([0-9a-fA-F:]+)\]|([a-zA-Z0-9.-]+)):(\d{1,5})$");
       IPAddress endpointIp;
       var host = endpointMatch.Groups[1].Success ? endpointMatch.Groups[1].Value : endpointMatch.Groups[2].Value;
@@ -68,7 +68,7 @@ namespace Allarel {
       var rules = new List<object> {
         Obj("action", "sniff"),
         Obj("protocol", "dns", "action", "hijack-dns"),
-        Obj("ip_is_private", (object)true, "action", "route", "outbound", "direct")
+        Obj("ip_is_private", true, "action", "route", "outbound", "direct")
       };
       var dns = new List<object>();
       if (smart) {
@@ -93,15 +93,15 @@ namespace Allarel {
         Obj("type", "local", "tag", "cn-ip", "format", "binary", "path", Path.Combine(folder, "geoip-cn.srs"))
       };
       var config = Obj(
-        "log", Obj("level", "error", "timestamp", (object)false),
+        "log", Obj("level", "error", "timestamp", false),
         "dns", Obj("servers", new[] {
           Obj("type", "https", "tag", "local", "server", "223.5.5.5", "tls", Obj("server_name", "dns.alidns.com"), "detour", "direct"),
           Obj("type", "https", "tag", "remote", "server", "1.1.1.1", "tls", Obj("server_name", "cloudflare-dns.com"), "detour", "node")
-        }, "rules", dns, "final", "remote", "strategy", "ipv4_only", "reverse_mapping", (object)true),
-        "inbounds", new[] { Obj("type", "tun", "tag", "allarel-tun", "interface_name", "AllarelRoute", "address", new[] {"172.29.255.1/30", "fdfe:5355:4441::1/126"}, "mtu", mtu, "auto_route", (object)true, "strict_route", (object)true, "dns_mode", "hijack", "stack", "mixed") },
+        }, "rules", dns, "final", "remote", "strategy", "ipv4_only", "reverse_mapping", true),
+        "inbounds", new[] { Obj("type", "tun", "tag", "allarel-tun", "interface_name", "AllarelRoute", "address", new[] {"172.29.255.1/30", "fdfe:5355:4441::1/126"}, "mtu", mtu, "auto_route", true, "strict_route", true, "dns_mode", "hijack", "stack", "mixed") },
         "outbounds", new[] { Obj("type", "direct", "tag", "direct") },
         "endpoints", new[] {
-          Obj("type", "wireguard", "tag", "node", "system", (object)false, "mtu", mtu,
+          Obj("type", "wireguard", "tag", "node", "system", false, "mtu", mtu,
             "address", new[] {first},
             "private_key", Json.Text(p, "private_key", ""),
             "domain_resolver", Obj("server", "local", "strategy", "ipv4_only"),
@@ -115,7 +115,7 @@ namespace Allarel {
           "external_controller", "127.0.0.1:" + port,
           "secret", secret,
           "access_control_allow_origin", new[] { "http://allarel.invalid" },
-          "access_control_allow_private_network", (object)false)));
+          "access_control_allow_private_network", false)));
       return Json.Codec.Serialize(config);
     }
   }
@@ -171,7 +171,7 @@ namespace Allarel {
           // Event 1 is Ctrl+Break, sent to every process on the child's console. This process
           // ignores it through the handler above; the new process group disables Ctrl+C in the
           // child, so Ctrl+Break is used. The wait is capped at 8 seconds.
-          try { GenerateConsoleCtrlEvent(1, 0); await Task.Run(new Func<bool>(WaitExited)); }
+          try { GenerateConsoleCtrlEvent(1, 0); await Task.Run(WaitExited); }
           finally { SetConsoleCtrlHandler(IgnoreControl, false); FreeConsole(); }
         }
         // Throwing before Dispose keeps the job handle open, because closing it would kill the

@@ -134,7 +134,7 @@ namespace Allarel {
     // list is dropped. A silent refresh also yields if a user action made the form busy in the
     // meantime.
     if(AccountToken!=token || (busy && silent))return;
-    int id=nodes.SelectedItem is NodeItem?Json.Int(((NodeItem)nodes.SelectedItem).Data,"id"):0;
+    int id=nodes.SelectedItem is NodeItem selected?Json.Int(selected.Data,"id"):0;
     List<NodeItem> items=Json.List(response,"nodes").Select(d=>new NodeItem{Data=d}).ToList();
     lastNodesRefresh=DateTime.UtcNow;
     // While the dropdown is open, the items are left alone so the list doesn't change under the
@@ -180,8 +180,7 @@ namespace Allarel {
    {
     int id=Json.Int(node.Data,"id");
     // A stored profile is matched on both account and node, so each pair keeps its own keys.
-    var profile=store.Profiles.FirstOrDefault(p=>Json.Int(p,"account_id")==User && Json.Int(p,"node_id")==id);
-    Dictionary<string,object> keys=profile;
+    Dictionary<string,object> keys=store.Profiles.FirstOrDefault(p=>Json.Int(p,"account_id")==User && Json.Int(p,"node_id")==id);
     if(keys==null)
     {
      Dictionary<string,object> pending=Json.Map(store.Data,"pending");
@@ -205,11 +204,11 @@ namespace Allarel {
     {
      Dictionary<string,object> detail=await api.Request("device",Json.Text(created,"token",""),null);
      // A device that is not "active" aborts at once instead of waiting out the loop.
-     if(Json.Text(detail,"state","")!="active") throw new System.IO.IOException("设备已停用，请联系管理员");
+     if(Json.Text(detail,"state","")!="active") throw new IOException("设备已停用，请联系管理员");
      if(Convert.ToBoolean(detail["provisioned"])) {provisioned=true;break;}
      await Task.Delay(1000);
     }
-    if(!provisioned) throw new System.IO.IOException("节点同步稍慢，请稍后再次点击连接");
+    if(!provisioned) throw new IOException("节点同步稍慢，请稍后再次点击连接");
     await Engine.Connect(created,SelectedMode);
     lastRx=lastTx=0;lastPoll=DateTime.MinValue;ticks=0;
     status.Text="连接已开启";description.Text="等待服务器握手确认";power.Text="断开";

@@ -33,8 +33,7 @@ internal static class Program {
             // The mutex is taken before the uninstall check, so the uninstaller refuses to run
             // while a tray instance holds the same name. The preview, self-test and route-probe
             // modes return before this point, so they can run next to a live instance.
-            bool created; Mutex mutex = new Mutex(true, "Local\\AllarelWindows", out created);
-            using (mutex) {
+            using (Mutex mutex = new Mutex(true, "Local\\AllarelWindows", out bool created)) {
                 if (!created) { MessageBox.Show("速达已在运行，请查看系统托盘。", "速达"); return 0; }
                 if (args.Length == 1 && args[0] == "--uninstall") return Maintenance.Uninstall();
                 Application.Run(new MainForm(false));
@@ -162,7 +161,7 @@ internal static class SelfTest {
                         // This first request carries no bearer token on purpose. A 401 both shows
                         // that the API is up and that it rejects unauthenticated callers.
                         using (HttpResponseMessage unauthorized = api.GetAsync("http://127.0.0.1:" + apiPort + "/connections").GetAwaiter().GetResult())
-                            Require(unauthorized.StatusCode == System.Net.HttpStatusCode.Unauthorized, "local API must require authentication");
+                            Require(unauthorized.StatusCode == HttpStatusCode.Unauthorized, "local API must require authentication");
                         ready = true; break;
                     } catch (HttpRequestException) {
                     } catch (TaskCanceledException) { }

@@ -144,7 +144,7 @@ namespace Allarel
             /// Reads one byte at a time up to the blank line ending the headers, capped at 8192
             /// bytes; returns what it has if the stream ends first.
             /// </summary>
-            static async System.Threading.Tasks.Task<string> Header(Stream stream)
+            static async Task<string> Header(Stream stream)
             {
                 List<byte> bytes=new List<byte>();
                 byte[] one=new byte[1];
