@@ -46,20 +46,20 @@ namespace Allarel {
       return result;
     }
 
-    public static string Build(Dictionary<string, object> p, bool smart, string folder, int port, string secret) {
-      Engine.Config(p);
+    public static string Build(Dictionary<string, object> profile, bool smart, string folder, int port, string secret) {
+      Engine.Config(profile);
       IPAddress address;
-      var first = Json.Text(p, "address", "");
-      var pieces = first.Split('/');
+      var deviceAddress = Json.Text(profile, "address", "");
+      var pieces = deviceAddress.Split('/');
       if (pieces.Length != 2 || pieces[1] != "32" || !IPAddress.TryParse(pieces[0], out address) || address.AddressFamily != AddressFamily.InterNetwork) throw new IOException("节点地址格式无效");
-      var endpointMatch = Regex.Match(Json.Text(p, "endpoint", ""), @"^(?:\[([0-9a-fA-F:]+)\]|([a-zA-Z0-9.-]+)):(\d{1,5})$");
+      var endpointMatch = Regex.Match(Json.Text(profile, "endpoint", ""), @"^(?:\[([0-9a-fA-F:]+)\]|([a-zA-Z0-9.-]+)):(\d{1,5})$");
       IPAddress endpointIp;
       var host = endpointMatch.Groups[1].Success ? endpointMatch.Groups[1].Value : endpointMatch.Groups[2].Value;
-      int epp;
+      int endpointPort;
       // The endpoint must be a bracketed IPv6 address or a hostname or IPv4 address, plus a port
       // from 1 to 65535, as in [::1]:51820 or vpn.example:51820.
-      if (!endpointMatch.Success || (!IPAddress.TryParse(host, out endpointIp) && Uri.CheckHostName(host) != UriHostNameType.Dns) || !int.TryParse(endpointMatch.Groups[3].Value, out epp) || epp < 1 || epp > 65535) throw new IOException("节点对端格式无效");
-      var mtu = Json.Int(p, "mtu");
+      if (!endpointMatch.Success || (!IPAddress.TryParse(host, out endpointIp) && Uri.CheckHostName(host) != UriHostNameType.Dns) || !int.TryParse(endpointMatch.Groups[3].Value, out endpointPort) || endpointPort < 1 || endpointPort > 65535) throw new IOException("节点对端格式无效");
+      var mtu = Json.Int(profile, "mtu");
       // Out-of-range values, including 1279 or 1500, fall back to 1280.
       if (mtu < 1280 || mtu > 1420) mtu = 1280;
       // The router evaluates rules in order and the first match wins. Sniffing must come first so
@@ -102,11 +102,11 @@ namespace Allarel {
         "outbounds", new[] { Obj("type", "direct", "tag", "direct") },
         "endpoints", new[] {
           Obj("type", "wireguard", "tag", "node", "system", false, "mtu", mtu,
-            "address", new[] {first},
-            "private_key", Json.Text(p, "private_key", ""),
+            "address", new[] {deviceAddress},
+            "private_key", Json.Text(profile, "private_key", ""),
             "domain_resolver", Obj("server", "local", "strategy", "ipv4_only"),
-            "peers", new[] { Obj("address", host, "port", epp,
-              "public_key", Json.Text(p, "public_key", ""),
+            "peers", new[] { Obj("address", host, "port", endpointPort,
+              "public_key", Json.Text(profile, "public_key", ""),
               "allowed_ips", new[] { "0.0.0.0/0", "::/0" },
               "persistent_keepalive_interval", 25) })
         },
@@ -127,7 +127,7 @@ namespace Allarel {
     private static readonly ControlHandler IgnoreControl = _ => true;
   
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
-    private static extern bool CreateProcess(string app, StringBuilder cmd, IntPtr pa, IntPtr ta, bool inherit, uint flags, IntPtr env, string dir, ref Startup startup, out ProcessInfo info);
+    private static extern bool CreateProcess(string app, StringBuilder cmd, IntPtr processAttributes, IntPtr threadAttributes, bool inherit, uint flags, IntPtr env, string dir, ref Startup startup, out ProcessInfo info);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern IntPtr CreateJobObject(IntPtr attrs, string name);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool SetInformationJobObject(IntPtr job, int kind, ref Extended data, int length);
     [DllImport("kernel32.dll", SetLastError = true)] private static extern bool AssignProcessToJobObject(IntPtr job, IntPtr process);
@@ -193,10 +193,10 @@ namespace Allarel {
     /// These layouts must match the Win32 structures field for field, since the marshalled size is
     /// passed to the job call.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential)] private struct Limits { public long processTime, jobTime; public uint flags; public nuint min, max; public uint active; public nuint affinity; public uint priority, scheduling; }
-    [StructLayout(LayoutKind.Sequential)] private struct Io { public ulong a, b, c, d, e, f; }
+    [StructLayout(LayoutKind.Sequential)] private struct Limits { public long processTime, jobTime; public uint flags; public nuint minWorkingSet, maxWorkingSet; public uint active; public nuint affinity; public uint priority, scheduling; }
+    [StructLayout(LayoutKind.Sequential)] private struct Io { public ulong readOperations, writeOperations, otherOperations, readBytes, writeBytes, otherBytes; }
     [StructLayout(LayoutKind.Sequential)] private struct Extended { public Limits limits; public Io io; public nuint processMemory, jobMemory, peakProcess, peakJob; }
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct Startup { public int cb; public string reserved, desktop, title; public int x, y, xs, ys, xc, yc, fill, flags; public short show, reserved2; public IntPtr reservedPtr, input, output, error; }
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)] private struct Startup { public int cb; public string reserved, desktop, title; public int x, y, xSize, ySize, xCountChars, yCountChars, fill, flags; public short show, reserved2; public IntPtr reservedPtr, input, output, error; }
     [StructLayout(LayoutKind.Sequential)] private struct ProcessInfo { public IntPtr process, thread; public int pid, tid; }
   }
 

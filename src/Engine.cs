@@ -81,22 +81,22 @@ namespace Allarel
             return new Dictionary<string, object> { { "private_key", privateKey }, { "public_key_local", publicKey } };
         }
 
-        public static string Config(Dictionary<string, object> p)
+        public static string Config(Dictionary<string, object> profile)
         {
             foreach (var key in new[] { "private_key", "public_key" })
-                if (Convert.FromBase64String(Json.Text(p, key, "")).Length != 32) throw new IOException("设备密钥格式无效");
-            var address = Json.Text(p, "address", "");
-            var endpoint = Json.Text(p, "endpoint", "");
-            var dns = Json.Text(p, "dns", "");
-            var routes = Json.Text(p, "allowed_ips", "");
+                if (Convert.FromBase64String(Json.Text(profile, key, "")).Length != 32) throw new IOException("设备密钥格式无效");
+            var address = Json.Text(profile, "address", "");
+            var endpoint = Json.Text(profile, "endpoint", "");
+            var dns = Json.Text(profile, "dns", "");
+            var routes = Json.Text(profile, "allowed_ips", "");
             // Values are pasted into an INI-style text, so a line break could inject extra keys or
             // sections; length is capped at 300 characters.
             foreach (var value in new[] { address, endpoint, dns, routes })
                 if (value.Contains("\n") || value.Contains("\r") || value.Length > 300) throw new IOException("节点配置格式无效");
             if (string.IsNullOrWhiteSpace(address) || string.IsNullOrWhiteSpace(endpoint)) throw new IOException("节点配置不完整");
-            return "[Interface]\nPrivateKey = " + Json.Text(p, "private_key", "") + "\nAddress = " + address +
-                   "\nDNS = " + dns + "\nMTU = " + Json.Int(p, "mtu") + "\n[Peer]\nPublicKey = " +
-                   Json.Text(p, "public_key", "") + "\nEndpoint = " + endpoint + "\nAllowedIPs = " +
+            return "[Interface]\nPrivateKey = " + Json.Text(profile, "private_key", "") + "\nAddress = " + address +
+                   "\nDNS = " + dns + "\nMTU = " + Json.Int(profile, "mtu") + "\n[Peer]\nPublicKey = " +
+                   Json.Text(profile, "public_key", "") + "\nEndpoint = " + endpoint + "\nAllowedIPs = " +
                    routes + "\nPersistentKeepalive = 25\n";
         }
 

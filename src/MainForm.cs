@@ -30,7 +30,7 @@ namespace Allarel {
    this.preview=preview;
    store=new Store(preview?Path.Combine(Path.GetTempPath(),"AllarelPreview"):null);
    Text="速达"+(preview?" · 界面预览":"");ClientSize=new Size(440,690);MinimumSize=new Size(456,729);MaximumSize=new Size(456,729);Font=new Font("Microsoft YaHei UI",10);BackColor=Background;StartPosition=FormStartPosition.CenterScreen;AutoScaleMode=AutoScaleMode.Dpi;
-   string ic=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"allarel.ico");if(File.Exists(ic))Icon=new Icon(ic);
+   string iconPath=Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"allarel.ico");if(File.Exists(iconPath))Icon=new Icon(iconPath);
    // These sizes replace the ones set above, because the later assignments win.
    ClientSize=new Size(440,770);MinimumSize=new Size(456,809);MaximumSize=new Size(456,809);
    LabelAt("速达",28,24,26,FontStyle.Bold,Ink);LabelAt("WINDOWS  /  0.2.1",285,42,9,FontStyle.Regular,Muted);

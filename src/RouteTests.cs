@@ -36,10 +36,10 @@ namespace Allarel
             // so the response body shows which outbound the engine chose.
             using(Marker direct=new Marker("DIRECT"))
             using(Marker node=new Marker("NODE"))
-            foreach(bool cnFirst in new[] { true, false })
+            foreach(bool smart in new[] { true, false })
             {
                 int inbound=Port(),control=Port();
-                var cfg=Json.Read(RoutingConfig.Build(profile,cnFirst,Engine.Folder,control,"local-rule-test"));
+                var cfg=Json.Read(RoutingConfig.Build(profile,smart,Engine.Folder,control,"local-rule-test"));
                 // Both outbounds are replaced by the two local markers, so no test request leaves
                 // the machine.
                 cfg.Remove("endpoints");
@@ -77,12 +77,12 @@ namespace Allarel
                         using(HttpClient client=new HttpClient(new HttpClientHandler{ UseProxy=true, Proxy=new WebProxy("http://127.0.0.1:"+inbound){ BypassProxyOnLocal=false } })
                         {
                           Timeout=TimeSpan.FromSeconds(5)
-                        }){ Expect(client,"http://www.youtube.com/","NODE");Expect(client,"http://api.openai.com/","NODE");Expect(client,"http://www.douyin.com/",cnFirst?"DIRECT":"NODE");Expect(client,"http://www.baidu.com/",cnFirst?"DIRECT":"NODE");Expect(client,"http://192.168.9.1/","DIRECT"); }
+                        }){ Expect(client,"http://www.youtube.com/","NODE");Expect(client,"http://api.openai.com/","NODE");Expect(client,"http://www.douyin.com/",smart?"DIRECT":"NODE");Expect(client,"http://www.baidu.com/",smart?"DIRECT":"NODE");Expect(client,"http://192.168.9.1/","DIRECT"); }
                         // Prove process_name rules against the real routing executable.
                         string clone=Path.Combine(folder,"WeChat.exe");
                         File.Copy(Assembly.GetExecutingAssembly().Location,clone,true);
                         string actual=Engine.Run(clone,"--route-probe "+inbound).GetAwaiter().GetResult();
-                        if(actual!=(cnFirst?"DIRECT":"NODE")) throw new Exception("actual process-name routing failed: "+actual);
+                        if(actual!=(smart?"DIRECT":"NODE")) throw new Exception("actual process-name routing failed: "+actual);
                     }
                     finally{ core.Stop().GetAwaiter().GetResult(); }
                 }
