@@ -6,10 +6,8 @@ using System.Net.Http;
 using System.Collections.Generic;
 using System.Linq;
 using System.Diagnostics;
-using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.Threading.Tasks;
-using System.ServiceProcess;
 
 namespace Allarel {
  sealed class MainForm:Form

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Security.Principal;
 using System.Windows.Forms;
 using System.Net;
 using System.Net.Http;
@@ -15,7 +14,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using System.ServiceProcess;
-using System.Web.Script.Serialization;
 
 namespace Allarel {
 internal static class Program {
