@@ -1,7 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Net.Sockets;
 using System.Security.Cryptography;
+using System.Text;
+using System.Threading.Tasks;
 
 namespace Allarel
 {
@@ -36,7 +42,7 @@ namespace Allarel
                         throw new IOException("分流组件完整性校验失败，请重新安装");
             }
         }
-        public static async System.Threading.Tasks.Task Connect(Dictionary<string, object> profile, string mode)
+        public static async Task Connect(Dictionary<string, object> profile, string mode)
         {
             // Stops any previous core first, so only one instance and one config exist at a time.
             await Stop(); Verify();
@@ -46,16 +52,16 @@ namespace Allarel
             // Any mode other than "global" falls back to smart routing.
             Mode = mode == "global" ? "global" : "smart";
             Token = Json.Text(profile, "token");
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
             // Port 0 makes the OS pick a free loopback port; the probe releases it so the core can
             // bind it, though another process could take it in between.
-            probe.Start(); port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
+            probe.Start(); port = ((IPEndPoint)probe.LocalEndpoint).Port; probe.Stop();
             byte[] bytes = new byte[32];
             using (RandomNumberGenerator random = RandomNumberGenerator.Create()) random.GetBytes(bytes);
             secret = Convert.ToBase64String(bytes);
             string folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Allarel", "routing");
             PrivateFiles.SecureDirectory(folder); configPath = Path.Combine(folder, "active.json");
-            PrivateFiles.Write(configPath, System.Text.Encoding.UTF8.GetBytes(
+            PrivateFiles.Write(configPath, Encoding.UTF8.GetBytes(
                 RoutingConfig.Build(profile, Mode == "smart", Engine.Folder, port, secret)));
             // Validates the config with the core's check command before starting the long-running
             // process.
@@ -70,23 +76,23 @@ namespace Allarel
                 // Any failure means the core is not answering yet; the first authorized stats
                 // reply marks it ready.
                 try { await Stats(); ready = true; break; } catch { }
-                await System.Threading.Tasks.Task.Delay(200);
+                await Task.Delay(200);
             }
             if (!ready) { await Stop(); throw new IOException("分流组件启动未完成，请检查是否有其他 VPN 正在连接"); }
         }
-        public static async System.Threading.Tasks.Task<Dictionary<string, object>> Stats()
+        public static async Task<Dictionary<string, object>> Stats()
         {
             // UseProxy is off so the loopback stats request never passes through a system proxy.
-            using (var handler = new System.Net.Http.HttpClientHandler { UseProxy = false })
-            using (var client = new System.Net.Http.HttpClient(handler) { Timeout = TimeSpan.FromSeconds(2) })
+            using (var handler = new HttpClientHandler { UseProxy = false })
+            using (var client = new HttpClient(handler) { Timeout = TimeSpan.FromSeconds(2) })
             {
                 client.DefaultRequestHeaders.Authorization =
-                    new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", secret);
+                    new AuthenticationHeaderValue("Bearer", secret);
                 string text = await client.GetStringAsync("http://127.0.0.1:" + port + "/connections");
                 return Json.Read(text);
             }
         }
-        public static async System.Threading.Tasks.Task Stop()
+        public static async Task Stop()
         {
             // Clearing owner and Token makes Running false for every account after stopping.
             if (child != null) { await child.Stop(); child = null; }
