@@ -44,12 +44,11 @@ namespace Allarel {
       var pieces = deviceAddress.Split('/');
       if (pieces.Length != 2 || pieces[1] != "32" || !IPAddress.TryParse(pieces[0], out address) || address.AddressFamily != AddressFamily.InterNetwork) throw new IOException("节点地址格式无效");
       var endpointMatch = Regex.Match(Json.Text(profile, "endpoint", ""), @"^(?:\[([0-9a-fA-F:]+)\]|([a-zA-Z0-9.-]+)):(\d{1,5})$");
-      IPAddress endpointIp;
       var host = endpointMatch.Groups[1].Success ? endpointMatch.Groups[1].Value : endpointMatch.Groups[2].Value;
       int endpointPort;
       // The endpoint must be a bracketed IPv6 address or a hostname or IPv4 address, plus a port
       // from 1 to 65535, as in [::1]:51820 or vpn.example:51820.
-      if (!endpointMatch.Success || (!IPAddress.TryParse(host, out endpointIp) && Uri.CheckHostName(host) != UriHostNameType.Dns) || !int.TryParse(endpointMatch.Groups[3].Value, out endpointPort) || endpointPort < 1 || endpointPort > 65535) throw new IOException("节点对端格式无效");
+      if (!endpointMatch.Success || (!IPAddress.TryParse(host, out _) && Uri.CheckHostName(host) != UriHostNameType.Dns) || !int.TryParse(endpointMatch.Groups[3].Value, out endpointPort) || endpointPort < 1 || endpointPort > 65535) throw new IOException("节点对端格式无效");
       var mtu = Json.Int(profile, "mtu");
       // Out-of-range values, including 1279 or 1500, fall back to 1280.
       if (mtu < 1280 || mtu > 1420) mtu = 1280;
@@ -156,8 +155,7 @@ namespace Allarel {
 
     public async Task Stop() {
       if (Alive) {
-        var attached = AttachConsole((uint)process.Id);
-        if (attached) {
+        if (AttachConsole((uint)process.Id)) {
           SetConsoleCtrlHandler(IgnoreControl, true);
           // Event 1 is Ctrl+Break, sent to every process on the child's console. This process
           // ignores it through the handler above; the new process group disables Ctrl+C in the
