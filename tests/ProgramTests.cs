@@ -1,3 +1,4 @@
+using System;
 using System.Drawing;
 using System.IO;
 using System.Net;
@@ -15,10 +16,10 @@ namespace Allarel.Tests
         {
             Size window;
             using (var form = new MainForm(true)) window = form.Size;
-            var path = Path.Combine(Path.GetTempPath(), "allarel-preview-test.png");
-            File.Delete(path);
+            var path = Path.Combine(Path.GetTempPath(), "allarel-preview-" + Guid.NewGuid().ToString("N") + ".png");
             Assert.Equal(0, Child.Run("--preview \"" + path + "\"", out _, out _));
             using (var image = Image.FromFile(path)) Assert.Equal(window, image.Size);
+            File.Delete(path);
         }
 
         [Fact]
